@@ -557,6 +557,16 @@ internal static partial class PuzzleCvSolverInstaller
     }
 
     /// <summary>
+    /// The Windows Shell's ShellLink class. Creating it asks COM for a new shortcut object, which
+    /// is then used through IShellLinkW and IPersistFile.
+    /// </summary>
+    [ComImport]
+    [Guid("00021401-0000-0000-C000-000000000046")]
+    private class ShellLink
+    {
+    }
+
+    /// <summary>
     /// The method order must match the native vtable exactly, including methods that are never
     /// called. Reordering or removing one would call the wrong slot.
     /// </summary>
