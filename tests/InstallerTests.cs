@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace TorraDex.Tests;
@@ -81,6 +83,33 @@ public class InstallerTests
         Assert.True(UserMachine.WaitUntil(() => !Directory.Exists(machine.InstallDir), 5000), "the install folder is still there");
 
         Assert.Equal(1, machine.Run(unmarkedCopy, "--uninstall", "--silent"));
+    }
+
+    [Fact]
+    public void InteractiveUninstallRemovesOnlyTheInstalledFilesOnceItsMessageIsClosed()
+    {
+        using var machine = new UserMachine();
+        var ownFile = Path.Combine(machine.InstallDir, "notes.txt");
+        Directory.CreateDirectory(machine.InstallDir);
+        File.WriteAllText(ownFile, "the user's own");
+        Assert.Equal(0, machine.Install());
+
+        using var uninstall = machine.Start(Path.Combine(machine.InstallDir, "uninstall.exe"), "--uninstall");
+        // The message is the one window with the product's name as its whole title.
+        Xdotool("search --sync --name \"^FenmeRio Solver$\"");
+        Thread.Sleep(3000);
+        Assert.True(File.Exists(machine.InstalledTray), "the folder was emptied while the message was open");
+        Xdotool("search --name \"^FenmeRio Solver$\" key --window %1 Return");
+        Assert.True(uninstall.WaitForExit(5000), "OK did not close the message");
+
+        Assert.True(UserMachine.WaitUntil(() => !File.Exists(machine.InstalledTray), 5000), "the installed files are still there");
+        Assert.Equal(new[] { ownFile }, Directory.GetFileSystemEntries(machine.InstallDir));
+    }
+
+    private static void Xdotool(string arguments)
+    {
+        using var xdotool = Process.Start("xdotool", arguments)!;
+        Assert.True(xdotool.WaitForExit(20000) && xdotool.ExitCode == 0, "xdotool " + arguments);
     }
 
     [Fact]

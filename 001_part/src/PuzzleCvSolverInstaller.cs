@@ -137,6 +137,9 @@ internal static partial class PuzzleCvSolverInstaller
             RemoveStartupIfOwned(currentDir);
             RemoveUninstallRegistration();
             RemoveApplicationShortcuts();
+            // Shown before the cleanup starts, since the cleanup waits only about a second for
+            // this process to exit and uninstall.exe stays locked while the message is open.
+            Show("Uninstall started. The application folder will be removed after this window closes.", silent);
 
             // Cleanup runs from a copy in the temp folder because the running uninstall.exe lives
             // inside the folder being removed.
@@ -150,8 +153,6 @@ internal static partial class PuzzleCvSolverInstaller
                 CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Hidden
             });
-
-            Show("Uninstall started. The application folder will be removed after this window closes.", silent);
             return 0;
         }
         catch (Exception ex)
@@ -169,14 +170,14 @@ internal static partial class PuzzleCvSolverInstaller
             Thread.Sleep(1200);
             string actualToken = ReadAndValidateMarker(installDir);
             // The token passed in is the whole marker text that ReadAndValidateMarker returned
-            // during uninstall, so the folder is deleted only if its marker is unchanged since
-            // then. A reinstall in between writes a new GUID, and the cleanup then leaves the
+            // during uninstall, so the installed files are deleted only if the marker is unchanged
+            // since then. A reinstall in between writes a new GUID, and the cleanup then leaves the
             // folder alone and returns 2.
             if (!string.Equals(actualToken, markerToken, StringComparison.Ordinal))
             {
                 return 2;
             }
-            Directory.Delete(installDir, true);
+            DeleteInstalledFiles(installDir);
             return 0;
         }
         catch
@@ -188,6 +189,40 @@ internal static partial class PuzzleCvSolverInstaller
             // A null target with the delay flag asks Windows to delete this temporary copy at the
             // next reboot. A running exe cannot delete itself, and this runs on every exit path.
             MoveFileEx(Assembly.GetExecutingAssembly().Location, null, MoveFileDelayUntilReboot);
+        }
+    }
+
+    private static void DeleteInstalledFiles(string installDir)
+    {
+        // Only what Install wrote is deleted: the payload, uninstall.exe and the marker, last. The
+        // folders go once they are empty, so files of the user's own in a folder given with
+        // --install-dir are kept, and the folder with them.
+        using (Stream payloadStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(PayloadResource))
+        using (ZipArchive archive = new ZipArchive(payloadStream, ZipArchiveMode.Read))
+        {
+            foreach (ZipArchiveEntry entry in archive.Entries)
+            {
+                string target = Path.Combine(installDir, entry.FullName.Replace('/', Path.DirectorySeparatorChar));
+                if (File.Exists(target))
+                {
+                    File.Delete(target);
+                }
+                for (string folder = Path.GetDirectoryName(target); folder.Length > installDir.Length; folder = Path.GetDirectoryName(folder))
+                {
+                    DeleteFolderIfEmpty(folder);
+                }
+            }
+        }
+        File.Delete(Path.Combine(installDir, "uninstall.exe"));
+        File.Delete(Path.Combine(installDir, MarkerName));
+        DeleteFolderIfEmpty(installDir);
+    }
+
+    private static void DeleteFolderIfEmpty(string folder)
+    {
+        if (Directory.Exists(folder) && !Directory.EnumerateFileSystemEntries(folder).Any())
+        {
+            Directory.Delete(folder);
         }
     }
 
