@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
@@ -102,8 +103,7 @@ public class InstallerTests
         Xdotool("search --name \"^FenmeRio Solver$\" key --window %1 Return");
         Assert.True(uninstall.WaitForExit(5000), "OK did not close the message");
 
-        Assert.True(UserMachine.WaitUntil(() => !File.Exists(machine.InstalledTray), 5000), "the installed files are still there");
-        Assert.Equal(new[] { ownFile }, Directory.GetFileSystemEntries(machine.InstallDir));
+        Assert.True(UserMachine.WaitUntil(() => Directory.GetFileSystemEntries(machine.InstallDir).SequenceEqual(new[] { ownFile }), 5000), "the folder holds more or less than the user's own file");
     }
 
     private static void Xdotool(string arguments)
