@@ -548,7 +548,7 @@ internal static partial class PuzzleCvSolverInstaller
             link.SetPath(Path.Combine(installDir, CompanionFileName));
             link.SetWorkingDirectory(installDir);
             link.SetDescription("FenmeRio background solver for Dola jobs");
-            ((global::System.Runtime.InteropServices.ComTypes.IPersistFile)link).Save(shortcutPath, true);
+            ((System.Runtime.InteropServices.ComTypes.IPersistFile)link).Save(shortcutPath, true);
         }
         finally
         {
@@ -585,7 +585,6 @@ internal static partial class PuzzleCvSolverInstaller
 
     private static void BroadcastEnvironmentChanged()
     {
-        UIntPtr _; // intentionally unused
         // WM_SETTINGCHANGE with "Environment" makes Explorer reload user variables, so programs
         // started afterwards see the change. A hung window is skipped after 2 s.
         SendMessageTimeout(new IntPtr(HwndBroadcast), WmSettingChange, UIntPtr.Zero, "Environment", SmtoAbortIfHung, 2000, out _);
