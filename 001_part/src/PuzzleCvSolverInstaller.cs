@@ -57,8 +57,8 @@ internal static partial class PuzzleCvSolverInstaller
         if (args.Any(arg => EqualsIgnoreCase(arg, "--cleanup")))
         {
             string cleanupDir = ReadOption(args, "--install-dir");
-            string cleanupMarkerToken = ReadOption(args, "--marker-token");
-            return Cleanup(cleanupDir, cleanupMarkerToken);
+            string cleanupMarker = ReadOption(args, "--marker-token");
+            return Cleanup(cleanupDir, cleanupMarker);
         }
 
         if (args.Any(arg => EqualsIgnoreCase(arg, "--uninstall")))
@@ -130,7 +130,7 @@ internal static partial class PuzzleCvSolverInstaller
         string currentDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
         try
         {
-            string markerToken = ReadAndValidateMarker(currentDir);
+            string marker = ReadAndValidateMarker(currentDir);
             StopCompanion(currentDir);
             EnsureInstalledFilesAreNotInUse(currentDir);
             RemoveDolaGameSolverDirectoryIfOwned(currentDir);
@@ -148,7 +148,7 @@ internal static partial class PuzzleCvSolverInstaller
             Process.Start(new ProcessStartInfo
             {
                 FileName = cleanupCopy,
-                Arguments = "--cleanup --install-dir \"" + currentDir + "\" --marker-token \"" + markerToken + "\"",
+                Arguments = "--cleanup --install-dir \"" + currentDir + "\" --marker-token \"" + marker + "\"",
                 UseShellExecute = false,
                 CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Hidden
@@ -161,19 +161,19 @@ internal static partial class PuzzleCvSolverInstaller
         }
     }
 
-    private static int Cleanup(string installDir, string markerToken)
+    private static int Cleanup(string installDir, string expectedMarker)
     {
         try
         {
             // Gives the uninstall process time to exit, so uninstall.exe inside the folder is no
             // longer locked when the folder is deleted.
             Thread.Sleep(1200);
-            string actualToken = ReadAndValidateMarker(installDir);
-            // The token passed in is the whole marker text that ReadAndValidateMarker returned
-            // during uninstall, so the installed files are deleted only if the marker is unchanged
-            // since then. A reinstall in between writes a new GUID, and the cleanup then leaves the
-            // folder alone and returns 2.
-            if (!string.Equals(actualToken, markerToken, StringComparison.Ordinal))
+            string actualMarker = ReadAndValidateMarker(installDir);
+            // The marker passed in with --marker-token is the whole text that ReadAndValidateMarker
+            // returned during uninstall, so the installed files are deleted only if the marker is
+            // unchanged since then. A reinstall in between writes a new GUID, and the cleanup then
+            // leaves the folder alone and returns 2.
+            if (!string.Equals(actualMarker, expectedMarker, StringComparison.Ordinal))
             {
                 return 2;
             }
